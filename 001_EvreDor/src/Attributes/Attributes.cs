@@ -20,6 +20,22 @@ namespace EvreDor.Attributes
     }
 
     /// <summary>
+    /// Specifies that the type/member should not be removed when unused code is pruned
+    /// </summary>
+    [AttributeUsage(AttributeTargets.All, AllowMultiple = false, Inherited = false)]
+    public sealed class DoNotPruneAttribute : Attribute
+    {
+    }
+
+    /// <summary>
+    /// Specifies that the type/member should not be obfuscated
+    /// </summary>
+    [AttributeUsage(AttributeTargets.All, AllowMultiple = false, Inherited = false)]
+    public sealed class DoNotObfuscateAttribute : Attribute
+    {
+    }
+
+    /// <summary>
     /// Specifies that a type should not be sealed if possible
     /// </summary>
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = false, Inherited = true)]

@@ -56,7 +56,7 @@ namespace RWSchedulerService1
                 // the task is still marked done below.
                 if(ds.Tables[0].Rows[0]["TaskType"].ToString().Trim() == "Import" )
                 {
-                   ImportFile(TaskId);
+                   ImportFile(JobId);
                 }
                 else if(ds.Tables[0].Rows[0]["TaskType"].ToString().Trim() == "Reconciliation" )
                 {
@@ -201,8 +201,10 @@ namespace RWSchedulerService1
         /// <param name="ImpConfigId"></param>
         private static void ImportFile(int ImpConfigId)
         {
-            // Called with the TaskId, and LoadConfig treats it as the configuration id. 1 means
-            // loaded, -1 means missing or incomplete, and -10 means an exception.
+            // Called with the task's JobId, the import configuration id. 1 means loaded, -1 means
+            // missing or incomplete, and -10 means an exception.
+            // The globals of an earlier import in this service run are cleared first.
+            RWschedVars1.ResetAllWizImpVars();
             int res = 0;
             res = LoadConfig(ImpConfigId);
 
@@ -251,6 +253,7 @@ namespace RWSchedulerService1
                     DataSet NewDs = new DataSet();
                     SqlDataAdapter rda = new SqlDataAdapter();
                     rda.SelectCommand = myCommand;
+                    new SqlCommandBuilder(rda);
                     rda.Fill(NewDs);
                     // The filled rows are cleared before Update so that no existing rows are
                     // changed. Only the copied error rows are written after that.
@@ -334,6 +337,8 @@ namespace RWSchedulerService1
                                                              + "; @BS_GL= " + myCommand.Parameters["@BS_GL"].Value.ToString()
                                                              +  ";  @ShortDatePattern= " + myCommand.Parameters["@ShortDatePattern"].Value.ToString());
                     da.FillError += new FillErrorEventHandler(da_FillError);
+                    // The error rows stay added, so that ReportImportErrors inserts them.
+                    da.AcceptChangesDuringFill = false;
                     da.Fill(ds);
                     dtErrors = ds.Tables[ds.Tables.Count - 1];
                     // Output parameters are filled only after the result sets are read, so this
