@@ -1,5 +1,4 @@
-// RPC requests, stored procedure calls (PostgreSQL functions and procedures), bulk load and transactions.
-using System.Data;
+// RPC requests, stored procedure calls (PostgreSQL functions and procedures) and bulk load.
 using Npgsql;
 
 namespace SqlServerStandIn;
@@ -10,7 +9,6 @@ sealed class CallArg
     public string? Name;
     public string? Literal;       // SQL text of a literal written in an EXEC statement
     public object? Value;
-    public TdsType? Type;
     public bool Default;          // leave out: the routine's default applies
     public Param? OutTarget;      // client parameter that receives an INOUT/OUT value
 }
@@ -35,7 +33,6 @@ sealed partial class Session
                 p.Value = r.Value(p.Type);
                 ps.Add(p);
             }
-            Log($"rpc {name ?? procId.ToString()} ({ps.Count} parameters)");
             ushort more = 0;
             if (!r.End) { r.U8(); more = TokenWriter.DoneMore; }
             try
@@ -62,9 +59,9 @@ sealed partial class Session
     void RunRpc(string? name, int procId, List<Param> ps, TokenWriter w)
     {
         // SET options inside sp_executesql last only for that call, as in SQL Server
-        var modes = (_fmtOnly, _browse, _noCount);
+        var modes = (_fmtOnly, _browse);
         try { RunRpcCall(name, procId, ps, w); }
-        finally { (_fmtOnly, _browse, _noCount) = modes; }
+        finally { (_fmtOnly, _browse) = modes; }
     }
 
     void RunRpcCall(string? name, int procId, List<Param> ps, TokenWriter w)
@@ -73,24 +70,13 @@ sealed partial class Session
         const byte inProc = TokenWriter.DoneInProc;
         if (procId == 10 || proc == "sp_executesql")
             RunText(Conv.ToText(ps[0].Value ?? ""), Named(ps.Skip(2)), w, inProc);
-        else if (procId is 11 or 13 || proc is "sp_prepare" or "sp_prepexec")
-        {   // @handle OUTPUT, @params, @stmt, values...
-            int handle = ++_nextHandle;
-            _prepared[handle] = Conv.ToText(ps[2].Value ?? "");
-            ps[0].OutValue = handle; ps[0].HasOut = true;
-            if (procId == 13 || proc == "sp_prepexec") RunText(_prepared[handle], Named(ps.Skip(3)), w, inProc);
-        }
-        else if (procId == 12 || proc == "sp_execute")
-            RunText(_prepared[(int)Conv.ToLong(ps[0].Value!)], Named(ps.Skip(1)), w, inProc);
-        else if (procId == 15 || proc == "sp_unprepare")
-            _prepared.Remove((int)Conv.ToLong(ps[0].Value!));
         else if (name == null)
             throw new NotSupportedException($"RPC procedure id {procId} is not supported");
         else
         {
             var args = ps.Select(p => new CallArg
             {
-                Name = p.Key, Value = p.Value, Type = p.Type, Default = p.Default && !p.Output, OutTarget = p.Output ? p : null
+                Name = p.Key, Value = p.Value, Default = p.Default && !p.Output, OutTarget = p.Output ? p : null
             }).ToList();
             CallRoutine(name, args, w, inProc);
         }
@@ -113,12 +99,11 @@ sealed partial class Session
             if (a.Value.StartsWith('@') && prms.TryGetValue(a.Value[1..], out var p))
             {
                 arg.Value = p.Value;
-                arg.Type = p.Type;
                 if (a.Output && p.Output) arg.OutTarget = p;
             }
             else if (a.Value.Equals("DEFAULT", StringComparison.OrdinalIgnoreCase)) arg.Default = true;
             else if (a.Value.StartsWith('@')) throw new KeyNotFoundException($"Must declare the scalar variable \"{a.Value}\".");
-            else arg.Literal = SqlText.Translate(a.Value, TranCount);
+            else arg.Literal = SqlText.Translate(a.Value);
             args.Add(arg);
         }
         CallRoutine(e.Name, args, w, doneToken);
@@ -180,7 +165,7 @@ sealed partial class Session
             if (a.Default) continue;
             given.Add(idx);
             string value = a.Literal ?? "@p" + ps.Count;
-            if (a.Literal == null) ps.Add(new SqlArg("p" + ps.Count, a.Value, a.Type));
+            if (a.Literal == null) ps.Add(new SqlArg("p" + ps.Count, a.Value));
             list.Add(named ? $"{Quote(routine.ArgNames[idx])} => {value}" : value);
         }
         if (isProc && named) // every INOUT/OUT argument not sent gets NULL
@@ -220,10 +205,9 @@ sealed partial class Session
 
     static string Quote(string ident) => "\"" + ident.Replace("\"", "\"\"") + "\"";
 
-    /// <summary>Runs a in a transaction: the client's (behind a savepoint) or one of its own.</summary>
+    /// <summary>Runs a in a transaction of its own; if it fails, its partial output is discarded.</summary>
     void InTransaction(TokenWriter w, Action a)
     {
-        if (_tx != null) { Protected(w, a); return; }
         long mark = w.Length;
         using var tx = Pg.BeginTransaction();
         try { a(); tx.Commit(); }
@@ -243,7 +227,7 @@ sealed partial class Session
         string table = string.Join(".", SqlText.NameParts(arg.Replace("''", "'")).Where(p => p.Length > 0));
         RunSql("SELECT a.attnum::int AS colid, a.attname::text AS name, NULL::text AS tds_collation_100, NULL::text AS collation_name " +
                "FROM pg_attribute a WHERE a.attrelid = to_regclass(@t) AND a.attnum > 0 AND NOT a.attisdropped ORDER BY a.attnum",
-            [new SqlArg("t", table, null)], w, doneToken);
+            [new SqlArg("t", table)], w, doneToken);
     }
 
     /// <summary>BULK LOAD message after "insert bulk": COLMETADATA, ROWs and DONE; the rows go into the table
@@ -307,41 +291,4 @@ sealed partial class Session
         w.DoneToken(TokenWriter.Done, TokenWriter.DoneCount, TokenWriter.CmdInsert, rows.Count);
     }
 
-    /// <summary>Transaction manager requests (SqlConnection.BeginTransaction, Commit, Rollback, Save).</summary>
-    void Transaction(byte[] d, TokenWriter w)
-    {
-        var r = new TdsReader(d);
-        r.SkipAllHeaders();
-        int request = r.U16();
-        byte[] Descriptor() => BitConverter.GetBytes(_txId);
-        switch (request)
-        {
-            case 5: // begin
-                int level = r.U8();
-                if (_tx != null) throw new NotSupportedException("nested transactions are not supported");
-                _tx = Pg.BeginTransaction(level switch
-                {
-                    1 => IsolationLevel.ReadUncommitted, 2 => IsolationLevel.ReadCommitted, 3 => IsolationLevel.RepeatableRead,
-                    4 => IsolationLevel.Serializable, 5 => IsolationLevel.Snapshot, _ => IsolationLevel.Unspecified
-                });
-                _txId++;
-                w.EnvBytes(8, Descriptor(), []);
-                break;
-            case 7: // commit
-                _tx?.Commit(); _tx = null;
-                w.EnvBytes(9, [], Descriptor());
-                break;
-            case 8: // rollback (to a savepoint when named)
-                string savepoint = r.End ? "" : r.BVarChar();
-                if (savepoint.Length > 0 && _tx != null) { _tx.Rollback(savepoint); break; }
-                try { _tx?.Rollback(); } finally { _tx = null; }
-                w.EnvBytes(10, [], Descriptor());
-                break;
-            case 9: // save
-                _tx?.Save(r.BVarChar());
-                break;
-            default: throw new NotSupportedException($"transaction request {request} is not supported");
-        }
-        w.DoneToken(TokenWriter.Done, 0);
-    }
 }

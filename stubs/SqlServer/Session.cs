@@ -9,8 +9,8 @@ using NpgsqlTypes;
 
 namespace SqlServerStandIn;
 
-/// <summary>A value for an @name placeholder, with its TDS type when the client declared one.</summary>
-sealed record SqlArg(string Name, object? Value, TdsType? Type);
+/// <summary>A value for an @name placeholder.</summary>
+sealed record SqlArg(string Name, object? Value);
 
 /// <summary>An RPC parameter as sent by the client.</summary>
 sealed class Param
@@ -29,30 +29,21 @@ sealed class Param
 
 sealed partial class Session(TcpClient client, string pgConnectionString)
 {
-    const byte MsgBatch = 0x01, MsgRpc = 0x03, MsgAttention = 0x06, MsgBulk = 0x07, MsgTransaction = 0x0E,
-        MsgLogin = 0x10, MsgPreLogin = 0x12, MsgReply = 0x04;
+    const byte MsgBatch = 0x01, MsgRpc = 0x03, MsgAttention = 0x06, MsgBulk = 0x07, MsgLogin = 0x10, MsgPreLogin = 0x12, MsgReply = 0x04;
 
     TdsIO _io = null!;
     NpgsqlConnection? _pg;
-    NpgsqlTransaction? _tx;       // transaction begun by the client (SqlConnection.BeginTransaction)
-    long _txId;
     int _packetSize = 4096;
-    bool _fmtOnly, _browse, _noCount;
+    bool _fmtOnly, _browse;
     string? _bulkTable;
     bool _bulkKeepNulls;
-    readonly Dictionary<int, string> _prepared = new();
-    int _nextHandle;
     TokenWriter? _w;
     readonly System.Collections.Concurrent.BlockingCollection<(byte Type, byte Status, byte[] Data)> _queue = new();
     volatile bool _attention;
     volatile NpgsqlCommand? _current;  // the command running now, for cancellation
     int _attentionsAcked;
 
-    static readonly bool Trace = Environment.GetEnvironmentVariable("STANDIN_TRACE") == "1";
-    static void Log(string what) { if (Trace) Console.Error.WriteLine("trace: " + what); }
-
     NpgsqlConnection Pg => _pg ?? throw new InvalidOperationException("not logged in");
-    int TranCount => _tx == null ? 0 : 1;
 
     public void Run()
     {
@@ -82,9 +73,8 @@ sealed partial class Session(TcpClient client, string pgConnectionString)
             {
                 if (msg.Type == MsgAttention)
                 {
-                    Log("attention");
                     _attention = true;
-                    try { _current?.Cancel(); } catch (Exception e) { Log("cancel failed: " + e.Message); }
+                    try { _current?.Cancel(); } catch (Exception) { }
                 }
                 _queue.Add(msg);
             }
@@ -108,8 +98,7 @@ sealed partial class Session(TcpClient client, string pgConnectionString)
             _io.Send(MsgReply, ack.ToArray(), _packetSize);
             return;
         }
-        Log($"message type {type} status {status} ({data.Length} bytes)");
-        if ((status & (TdsIO.StatusReset | TdsIO.StatusResetSkipTran)) != 0) Reset((status & TdsIO.StatusReset) != 0);
+        if ((status & (TdsIO.StatusReset | TdsIO.StatusResetSkipTran)) != 0) Reset();
         if (type == MsgPreLogin) { _io.Send(MsgReply, PreLoginReply(), _packetSize); return; }
         var w = _w = new TokenWriter();
         switch (type)
@@ -118,7 +107,6 @@ sealed partial class Session(TcpClient client, string pgConnectionString)
             case MsgBatch: Guard(w, TokenWriter.Done, () => Batch(data, w)); break;
             case MsgRpc: Guard(w, TokenWriter.DoneProc, () => Rpc(data, w)); break;
             case MsgBulk: Guard(w, TokenWriter.Done, () => BulkLoad(data, w)); break;
-            case MsgTransaction: Guard(w, TokenWriter.Done, () => Transaction(data, w)); break;
             default: Guard(w, TokenWriter.Done, () => throw new NotSupportedException($"TDS message type {type} is not supported")); break;
         }
         w.FinishDone();
@@ -126,7 +114,6 @@ sealed partial class Session(TcpClient client, string pgConnectionString)
         _current = null;
         if (_attention)
         {   // cancelled while running: the reply is just the attention acknowledgement
-            Log("cancelled request answered with DONE_ATTN");
             _attention = false;
             _attentionsAcked++;
             w = new TokenWriter();
@@ -135,13 +122,10 @@ sealed partial class Session(TcpClient client, string pgConnectionString)
         _io.Send(MsgReply, w.ToArray(), _packetSize);
     }
 
-    /// <summary>Pooled connection reuse: forget the session's modes (and any open transaction, unless
-    /// the client asked to keep it).</summary>
-    void Reset(bool endTransaction)
+    /// <summary>Pooled connection reuse: forget the session's modes.</summary>
+    void Reset()
     {
-        if (endTransaction && _tx != null) { try { _tx.Rollback(); } catch (Exception) { } _tx = null; }
-        _fmtOnly = _browse = _noCount = false;
-        _prepared.Clear();
+        _fmtOnly = _browse = false;
         _bulkTable = null;
     }
 
@@ -174,7 +158,6 @@ sealed partial class Session(TcpClient client, string pgConnectionString)
     void Reconnect()
     {
         try { _pg?.Dispose(); } catch (Exception) { }
-        _tx = null;
         _pg = new NpgsqlConnection(pgConnectionString);
         _pg.Notice += (_, e) => _w?.Message(TokenWriter.Info, 0, 0, e.Notice.MessageText);
         _pg.Open();
@@ -239,12 +222,10 @@ sealed partial class Session(TcpClient client, string pgConnectionString)
     {
         foreach (var stmt in SqlText.Split(text))
         {
-            Log($"statement: {stmt} [{string.Join(", ", prms.Values.Select(p => p.Name + "=" + p.Value))}]");
             if (SqlText.IsSetOption(stmt, out var option, out bool on))
             {
                 if (option == "FMTONLY") _fmtOnly = on;
                 else if (option == "NO_BROWSETABLE") _browse = on;
-                else if (option == "NOCOUNT") _noCount = on;
                 continue; // other T-SQL session options have no PostgreSQL meaning
             }
             if (SqlText.IsInsertBulk(stmt, out var table, out bool keepNulls))
@@ -253,69 +234,27 @@ sealed partial class Session(TcpClient client, string pgConnectionString)
                 w.DoneToken(doneToken, TokenWriter.DoneMore);
                 continue;
             }
-            if (SqlText.IsUse(stmt, out var database))
-            {   // SqlConnection.ChangeDatabase: the PostgreSQL connection stays where it is
-                w.EnvString(1, database, "");
-                w.DoneToken(doneToken, TokenWriter.DoneMore);
-                continue;
-            }
             if (stmt.StartsWith("exec", StringComparison.OrdinalIgnoreCase) && SqlText.ParseExec(stmt) is { } exec)
             {
                 RunExec(exec, prms, w, doneToken);
                 continue;
             }
-            var sql = SqlText.Translate(stmt, TranCount);
-            var args = SqlText.ParamRefs(sql).Where(prms.ContainsKey).Select(n => new SqlArg(n, prms[n].Value, prms[n].Type));
+            var sql = SqlText.Translate(stmt);
+            var args = SqlText.ParamRefs(sql).Where(prms.ContainsKey).Select(n => new SqlArg(n, prms[n].Value));
             RunSql(sql, args.ToList(), w, doneToken);
         }
     }
 
     /// <summary>A parameter value as untyped text, so that PostgreSQL gives it the type of the column or
-    /// argument it meets; or, when typed is set, with the PostgreSQL type matching its TDS type.</summary>
-    static NpgsqlParameter PgParam(string name, object? value, TdsType? type = null, bool typed = false)
-    {
-        var pgType = typed && type != null ? PgTypeOf(type) : NpgsqlDbType.Unknown;
-        if (value is string && pgType != NpgsqlDbType.Text) pgType = NpgsqlDbType.Unknown; // e.g. a decimal too big for .NET
-        if (value is null) return new(name, pgType) { Value = DBNull.Value };
-        if (pgType == NpgsqlDbType.Unknown) return new(name, pgType) { Value = Conv.ToText(value) };
-        return new(name, pgType) { Value = pgType switch
-        {
-            NpgsqlDbType.Smallint => Convert.ToInt16(value), NpgsqlDbType.Date => Conv.ToDateTime(value).Date,
-            NpgsqlDbType.TimestampTz => value is DateTimeOffset o ? o.UtcDateTime : value,
-            NpgsqlDbType.Time => Conv.ToTimeSpan(value), _ => value
-        } };
-    }
+    /// argument it meets.</summary>
+    static NpgsqlParameter PgParam(string name, object? value) =>
+        new(name, NpgsqlDbType.Unknown) { Value = value is null ? DBNull.Value : Conv.ToText(value) };
 
-    static NpgsqlDbType PgTypeOf(TdsType t) => t.Type switch
-    {
-        T.Int1 or T.Int2 => NpgsqlDbType.Smallint, T.Int4 => NpgsqlDbType.Integer, T.Int8 => NpgsqlDbType.Bigint,
-        T.IntN => t.Len switch { 1 or 2 => NpgsqlDbType.Smallint, 4 => NpgsqlDbType.Integer, _ => NpgsqlDbType.Bigint },
-        T.Bit or T.BitN => NpgsqlDbType.Boolean, T.Flt4 => NpgsqlDbType.Real, T.Flt8 => NpgsqlDbType.Double,
-        T.FltN => t.Len == 4 ? NpgsqlDbType.Real : NpgsqlDbType.Double,
-        T.DecimalN or T.NumericN or T.Money or T.Money4 or T.MoneyN => NpgsqlDbType.Numeric,
-        T.DateTime or T.DateTim4 or T.DateTimN or T.DateTime2 => NpgsqlDbType.Timestamp,
-        T.Date => NpgsqlDbType.Date, T.Time => NpgsqlDbType.Time, T.DateTimeOffset => NpgsqlDbType.TimestampTz,
-        T.Guid => NpgsqlDbType.Uuid, T.BigVarBinary or T.BigBinary or T.Image => NpgsqlDbType.Bytea,
-        _ => NpgsqlDbType.Text
-    };
-
-    /// <summary>Runs one statement on PostgreSQL (savepoint-protected inside a client transaction) and
-    /// writes its result sets and DONE tokens. Parameters go untyped; if PostgreSQL cannot settle their
-    /// types (the same @p used as two types, or nowhere typed) it is retried with their declared types.</summary>
+    /// <summary>Runs one statement on PostgreSQL and writes its result sets and DONE tokens.</summary>
     void RunSql(string sql, IReadOnlyList<SqlArg> args, TokenWriter w, byte doneToken)
     {
-        try { RunSql(sql, args, w, doneToken, typed: false); }
-        catch (PostgresException e) when (e.SqlState is "42P08" or "42P18" && args.Any(a => a.Type != null))
-        {
-            Log($"retrying with typed parameters: {e.MessageText}");
-            RunSql(sql, args, w, doneToken, typed: true);
-        }
-    }
-
-    void RunSql(string sql, IReadOnlyList<SqlArg> args, TokenWriter w, byte doneToken, bool typed)
-    {
         using var cmd = _current = new NpgsqlCommand(sql, Pg);
-        foreach (var a in args) cmd.Parameters.Add(PgParam(a.Name, a.Value, a.Type, typed));
+        foreach (var a in args) cmd.Parameters.Add(PgParam(a.Name, a.Value));
         var behavior = _fmtOnly ? CommandBehavior.SchemaOnly | CommandBehavior.KeyInfo
             : _browse ? CommandBehavior.KeyInfo : CommandBehavior.Default;
         Protected(w, () =>
@@ -330,7 +269,7 @@ sealed partial class Session(TcpClient client, string pgConnectionString)
             }
             if (sent) return;
             ushort command = CommandOf(sql);
-            if (!_fmtOnly && !_noCount && affected >= 0 && command != TokenWriter.CmdSelect)
+            if (!_fmtOnly && affected >= 0 && command != TokenWriter.CmdSelect)
                 w.DoneToken(doneToken, TokenWriter.DoneMore | TokenWriter.DoneCount, command, affected);
             else w.DoneToken(doneToken, TokenWriter.DoneMore);
         });
@@ -346,24 +285,12 @@ sealed partial class Session(TcpClient client, string pgConnectionString)
         };
     }
 
-    /// <summary>Inside a client transaction a failed statement rolls back to a savepoint, so the
-    /// transaction stays usable as it does in SQL Server; partial output is discarded.</summary>
+    /// <summary>Runs a; if it fails, its partial output is discarded.</summary>
     void Protected(TokenWriter w, Action a)
     {
         long mark = w.Length;
-        var tx = _tx;
-        tx?.Save("tds_statement");
-        try
-        {
-            a();
-            tx?.Release("tds_statement");
-        }
-        catch
-        {
-            w.Truncate(mark);
-            if (tx != null) try { tx.Rollback("tds_statement"); } catch (Exception) { }
-            throw;
-        }
+        try { a(); }
+        catch { w.Truncate(mark); throw; }
     }
 
     sealed record OutCol(int Ordinal, NpgsqlDbColumn Schema, uint Oid);
@@ -418,7 +345,7 @@ sealed partial class Session(TcpClient client, string pgConnectionString)
             w.U8(TokenWriter.Row);
             for (int c = 0; c < cols.Count; c++) w.Value(types[c], row[c]);
         }
-        ushort count = _fmtOnly || _noCount ? (ushort)0 : TokenWriter.DoneCount;
+        ushort count = _fmtOnly ? (ushort)0 : TokenWriter.DoneCount;
         w.DoneToken(doneToken, (ushort)(TokenWriter.DoneMore | count), TokenWriter.CmdSelect, rows.Count);
         return true;
     }

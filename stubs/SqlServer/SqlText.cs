@@ -102,16 +102,6 @@ static partial class SqlText
         return ok;
     }
 
-    [GeneratedRegex(@"^USE\s+(\[[^\]]+\]|\S+)$", RegexOptions.IgnoreCase)] private static partial Regex UseRx();
-
-    /// <summary>Recognizes "USE database".</summary>
-    public static bool IsUse(string stmt, out string database)
-    {
-        var m = UseRx().Match(stmt.Trim());
-        database = m.Success ? m.Groups[1].Value.Trim('[', ']') : "";
-        return m.Success;
-    }
-
     [GeneratedRegex(@"^\s*insert\s+bulk\s+(.+?)\s*\((.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
     private static partial Regex InsertBulkRx();
 
@@ -119,14 +109,14 @@ static partial class SqlText
     public static bool IsInsertBulk(string stmt, out string table, out bool keepNulls)
     {
         var m = InsertBulkRx().Match(stmt);
-        table = m.Success ? Translate(m.Groups[1].Value, 0) : "";
+        table = m.Success ? Translate(m.Groups[1].Value) : "";
         keepNulls = m.Success && m.Groups[2].Value.Contains("KEEP_NULLS", StringComparison.OrdinalIgnoreCase);
         return m.Success;
     }
 
     /// <summary>Rewrites T-SQL syntax for PostgreSQL outside literals: [name] becomes name, N'x' becomes 'x',
-    /// @@trancount the session's count, @@identity and scope_identity() lastval().</summary>
-    public static string Translate(string s, int trancount)
+    /// @@trancount 0 (there are no client transactions).</summary>
+    public static string Translate(string s)
     {
         string mask = Mask(s);
         var sb = new StringBuilder(s.Length);
@@ -146,9 +136,7 @@ static partial class SqlText
                 if (end > i && IdentRx().IsMatch(s[(i + 1)..end]) && !(IsWord(before) || before is ')' or ']'))
                 { sb.Append(s, i + 1, end - i - 1); i = end + 1; continue; }
             }
-            if (c == '@' && Word(mask, i, "@@trancount")) { sb.Append(trancount); i += 11; continue; }
-            if (c == '@' && Word(mask, i, "@@identity")) { sb.Append("lastval()"); i += 10; continue; }
-            if ((c == 's' || c == 'S') && Word(mask, i, "scope_identity()")) { sb.Append("lastval()"); i += 16; continue; }
+            if (c == '@' && Word(mask, i, "@@trancount")) { sb.Append('0'); i += 11; continue; }
             // comments and dollar-quoted bodies are copied as they are
             sb.Append(s[i]); i++;
         }
@@ -159,8 +147,7 @@ static partial class SqlText
 
     static bool Word(string mask, int i, string w) =>
         string.Compare(mask, i, w, 0, w.Length, StringComparison.OrdinalIgnoreCase) == 0
-        && (i + w.Length >= mask.Length || !IsWord(mask[i + w.Length]) || w.EndsWith(')'))
-        && (i == 0 || !IsWord(mask[i - 1]) || w.StartsWith('@'));
+        && (i + w.Length >= mask.Length || !IsWord(mask[i + w.Length]));
 
     [GeneratedRegex(@"(?<![@\w])@(\w+)")] private static partial Regex ParamRx();
 

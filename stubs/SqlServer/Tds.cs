@@ -125,7 +125,7 @@ sealed class TdsReader(byte[] b)
     public string BVarChar() => Chars(U8());
     public string Rest() => Encoding.Unicode.GetString(b, Pos, b.Length - Pos);
 
-    /// <summary>Skips the ALL_HEADERS block at the start of SQLBatch, RPC and transaction requests.</summary>
+    /// <summary>Skips the ALL_HEADERS block at the start of SQLBatch and RPC requests.</summary>
     public void SkipAllHeaders()
     {
         if (b.Length - Pos < 4) return;

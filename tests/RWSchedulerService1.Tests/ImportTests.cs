@@ -1,7 +1,9 @@
 using System;
 using System.Data;
 using System.IO;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace RWSchedulerService1.Tests
@@ -25,19 +27,23 @@ namespace RWSchedulerService1.Tests
                 .ToArray();
         }
 
-        [Fact]
-        public void ADelimitedFileLandsInBankTransactionAndItsBadRowInSchedImpError()
+        // A delimited bank file with a header row, as configuration 42 (the task's id is 1), scheduled now.
+        static void ScheduleBankCsv(string text)
         {
             Db.Reset();
-            string path = WriteFile("bank.csv", "Date,Description,Amount\n2024-01-31,Deposit,100.50\nnot a date,Broken,5\n2024-02-01,Fee,7.25\n");
-            // The configuration's id differs from the task's, which is 1.
             Db.Exec("INSERT INTO WizImpConfig (Id, ConfigName, WizImpFilePath1, WizImpFileExt, WizImpBsDataImport, WizImpNoCols, " +
                     "WizImprComma, WizImpFirstLineColNames, WizImpdelChar) VALUES (42, @p0, @p1, @p2, true, 3, true, true, @p3)",
-                "Bank csv", path, "*.csv", ",");
+                "Bank csv", text == null ? "" : WriteFile("bank.csv", "Date,Description,Amount\n" + text), "*.csv", ",");
             Db.Exec("INSERT INTO WizImpMappings (ConfigId, TableName, ColOrdinalNo, ImpFileColTitles, ColType, ImpToMapped, DB_CR) VALUES " +
                     "(42, @p0, 0, @p1, @p1, @p2, NULL), (42, @p0, 1, @p3, @p4, @p3, NULL), (42, @p0, 2, @p5, @p5, @p5, @p6)",
                 "BankTransaction", "Date", "TransactionDate", "Description", "Text", "Amount", "CR");
             Db.Exec("INSERT INTO Schedules (JobId, TaskType, TimeOfDay) VALUES (42, @p0, @p1)", "Import", "00:00:00");
+        }
+
+        [Fact]
+        public void ADelimitedFileLandsInBankTransactionAndItsBadRowInSchedImpError()
+        {
+            ScheduleBankCsv("2024-01-31,Deposit,100.50\nnot a date,Broken,5\n2024-02-01,Fee,7.25\n");
 
             sMainFunc.RWRunScheduledTasks();
 
@@ -46,6 +52,35 @@ namespace RWSchedulerService1.Tests
             Assert.Equal(new[] { "42|not a date" },
                 Rows("SELECT e.ImpWizConfigId, t.Attribute01 FROM SchedImpError e JOIN TempUpload t ON t.Id = e.TempUploadId"));
             Assert.Equal(new[] { "Date", "Description", "Amount" }, Rows("SELECT Title FROM TempUploadColumnTitles WHERE Title IS NOT NULL ORDER BY ColumnNo"));
+        }
+
+        [Fact]
+        public void DatesAreReadWithTheCulturesShortDatePattern()
+        {
+            ScheduleBankCsv("31/01/2024,Deposit,100.50\n");
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("en-GB");
+            try
+            {
+                sMainFunc.RWRunScheduledTasks();
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+            Assert.Equal(new[] { "2024-01-31|Deposit" }, Rows("SELECT TransactionDate, Description FROM BankTransaction"));
+        }
+
+        [Fact]
+        public void AConfigurationWithoutItsFileImportsNothingAndTheTaskIsDone()
+        {
+            ScheduleBankCsv(null);
+
+            sMainFunc.RWRunScheduledTasks();
+
+            Assert.Empty(Rows("SELECT * FROM TempUpload"));
+            Assert.Contains("Load Configuration Return Value: -1; ConfigId = 42", Rows("SELECT DebugMessage FROM SchedulerDebugLog"));
+            Assert.Equal(new[] { "True" }, Rows("SELECT IsBusy FROM ScheduledTasks"));
         }
 
         [Fact]

@@ -12,8 +12,9 @@ namespace RWSchedulerService1.Tests
         {
             Db.Reset();
             // A task type that runs nothing: neither Import nor Reconciliation.
-            Db.Exec("INSERT INTO Schedules (JobId, TaskType, TimeOfDay) VALUES (@p0, @p1, @p2), (@p3, @p1, @p4)",
-                7, "Report", "00:00:01", 8, "00:00:00");
+            // Job 9's time of day has not come yet.
+            Db.Exec("INSERT INTO Schedules (JobId, TaskType, TimeOfDay) VALUES (@p0, @p1, @p2), (@p3, @p1, @p4), (@p5, @p1, @p6)",
+                7, "Report", "00:00:01", 8, "00:00:00", 9, "23:59:59.999");
 
             sMainFunc.RWRunScheduledTasks();
             Assert.Equal(new[] { "7:False", "8:True" }, Tasks());
