@@ -4,7 +4,7 @@
 set -euo pipefail
 top=$(cd "$(dirname "$0")" && pwd)
 bin="$top/003_RWSchedulerService1/src/RWSchedulerService1/bin/Debug/net48"
-dotnet build "$top/003_RWSchedulerService1/src/RWSchedulerService1/RWSchedulerService1.csproj" -v q -nologo
+dotnet build "$top/RWScheduler.slnx" -v q -nologo
 "$top/003_RWSchedulerService1/db/setup.sh" "$bin"
 
 # Application.ExecutablePath is the running mono-service.exe, and RWSCC.txt is looked for beside it.
