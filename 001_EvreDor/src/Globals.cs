@@ -80,8 +80,10 @@ namespace EvreDor
             p.StartInfo = psi;
 
 
-            // Throws if "hh" cannot be found or started.
+            // Throws if "hh" cannot be found or started. Dispose releases only the process handle;
+            // the viewer goes on.
             p.Start();
+            p.Dispose();
 
         }
     }

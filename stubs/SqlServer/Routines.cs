@@ -205,16 +205,17 @@ sealed partial class Session
 
     static string Quote(string ident) => "\"" + ident.Replace("\"", "\"\"") + "\"";
 
-    /// <summary>Runs a in a transaction of its own; if it fails, its partial output is discarded.</summary>
+    /// <summary>Runs a in a transaction of its own, or in the client's where one is open; if it fails, its
+    /// partial output is discarded.</summary>
     void InTransaction(TokenWriter w, Action a)
     {
         long mark = w.Length;
-        using var tx = Pg.BeginTransaction();
-        try { a(); tx.Commit(); }
+        using var tx = _tx == null ? Pg.BeginTransaction() : null;
+        try { a(); tx?.Commit(); }
         catch
         {
             w.Truncate(mark);
-            try { tx.Rollback(); } catch (Exception) { }
+            try { tx?.Rollback(); } catch (Exception) { }
             throw;
         }
     }

@@ -29,10 +29,12 @@ sealed class Param
 
 sealed partial class Session(TcpClient client, string pgConnectionString)
 {
-    const byte MsgBatch = 0x01, MsgRpc = 0x03, MsgAttention = 0x06, MsgBulk = 0x07, MsgLogin = 0x10, MsgPreLogin = 0x12, MsgReply = 0x04;
+    const byte MsgBatch = 0x01, MsgRpc = 0x03, MsgAttention = 0x06, MsgBulk = 0x07, MsgTransMgr = 0x0E, MsgLogin = 0x10, MsgPreLogin = 0x12, MsgReply = 0x04;
 
     TdsIO _io = null!;
     NpgsqlConnection? _pg;
+    NpgsqlTransaction? _tx;       // the client's transaction, begun by a transaction manager request
+    long _txId;
     int _packetSize = 4096;
     bool _fmtOnly, _browse;
     string? _bulkTable;
@@ -107,6 +109,7 @@ sealed partial class Session(TcpClient client, string pgConnectionString)
             case MsgBatch: Guard(w, TokenWriter.Done, () => Batch(data, w)); break;
             case MsgRpc: Guard(w, TokenWriter.DoneProc, () => Rpc(data, w)); break;
             case MsgBulk: Guard(w, TokenWriter.Done, () => BulkLoad(data, w)); break;
+            case MsgTransMgr: Guard(w, TokenWriter.Done, () => TransactionRequest(data, w)); break;
             default: Guard(w, TokenWriter.Done, () => throw new NotSupportedException($"TDS message type {type} is not supported")); break;
         }
         w.FinishDone();
@@ -127,6 +130,29 @@ sealed partial class Session(TcpClient client, string pgConnectionString)
     {
         _fmtOnly = _browse = false;
         _bulkTable = null;
+    }
+
+    /// <summary>Begins, commits or rolls back the client's transaction, and tells the client its descriptor.
+    /// A statement that fails inside it leaves it aborted, as XACT_ABORT would, until the client rolls back.</summary>
+    void TransactionRequest(byte[] d, TokenWriter w)
+    {
+        var r = new TdsReader(d);
+        r.SkipAllHeaders();
+        ushort request = r.U16();
+        if (request == 5) // TM_BEGIN_XACT
+        {
+            _tx = Pg.BeginTransaction();
+            w.EnvBytes(8, BitConverter.GetBytes(++_txId), []);
+            return;
+        }
+        if (request != 7 && request != 8) throw new NotSupportedException($"transaction request {request} is not supported");
+        var tx = _tx ?? throw new InvalidOperationException("no transaction is open");
+        _tx = null;
+        using (tx)
+        {
+            if (request == 7) tx.Commit(); else tx.Rollback(); // TM_COMMIT_XACT, TM_ROLLBACK_XACT
+        }
+        w.EnvBytes((byte)(request == 7 ? 9 : 10), [], BitConverter.GetBytes(_txId));
     }
 
     /// <summary>Runs a request; an exception becomes an ERROR token and a DONE with the error flag.</summary>

@@ -115,7 +115,7 @@ static partial class SqlText
     }
 
     /// <summary>Rewrites T-SQL syntax for PostgreSQL outside literals: [name] becomes name, N'x' becomes 'x',
-    /// @@trancount 0 (there are no client transactions).</summary>
+    /// @@trancount 0 (asked by SqlBulkCopy, whose copies here run outside client transactions).</summary>
     public static string Translate(string s)
     {
         string mask = Mask(s);

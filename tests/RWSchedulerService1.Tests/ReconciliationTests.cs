@@ -72,6 +72,10 @@ namespace RWSchedulerService1.Tests
             Assert.Equal(common + " inner join  BankAccount ba          on  ba.BankAccountNo = b.BankAccountNo             AND ba.ReconSetId = @ReconSetId|'x'",
                 rec.ReplaceTemplateParams(false, template, 3, 5, 1, 1));
             Assert.Equal(common + "|'x'", rec.ReplaceTemplateParams(false, template, -1, 5, 1, 1));
+
+            // A test run takes the wizard's filters, changed since the match tables were refreshed.
+            Db.Exec("UPDATE RecWizFilterNonJoin SET FilterText = @p0 WHERE TableName = @p1", "b.Amount > 10", "BankTransaction");
+            Assert.Equal(common.Replace("b.Amount > 0", "b.Amount > 10") + "|'x'", rec.ReplaceTemplateParams(true, template, -1, 5, 1, 1));
         }
     }
 }

@@ -37,11 +37,9 @@ namespace RWSchedulerService1
                 fExt = null;
 
                 sFullPath = sFullPath.Trim();
-                // The extension is everything from the first dot onward, so a path whose folder
-                // names hold a dot yields a long string that matches no case below, and nothing is
-                // imported. A path with no dot makes IndexOf return -1, Substring throws, and the
-                // catch only logs the error.
-                fExt = "*" + sFullPath.Substring(sFullPath.IndexOf("."), sFullPath.Length - sFullPath.IndexOf("."));
+                // The extension is the file name's own, in lower case. A path without one matches
+                // no case below, and nothing is imported.
+                fExt = "*" + Path.GetExtension(sFullPath).ToLowerInvariant();
 
 
                 if (fExt == "*.txt" || fExt == "*.csv" || fExt == "*.tab")
@@ -199,12 +197,9 @@ namespace RWSchedulerService1
                                 if (arrLine.Length < 2000)
                                 {
                                     char pad = ' ';
-                                    // PadRight takes a total width, not an amount to add: a
-                                    // 100-character line becomes 1800 wide, but a line of 950 or
-                                    // more gets no padding at all. Column boundaries past the end
-                                    // of a short line make Substring throw, and the outer catch
-                                    // then ends the whole import.
-                                    arrLine = arrLine.PadRight(1900 - arrLine.Length, pad);
+                                    // Padded to 2000 characters, so that column boundaries past
+                                    // the end of a short line give blank fields.
+                                    arrLine = arrLine.PadRight(2000, pad);
                                 }
 
 
@@ -467,9 +462,8 @@ namespace RWSchedulerService1
                     {
                         if (RWschedVars1.WizImpChkCol[i])
                         {
-                            // The titles here start at index 1, while the other loaders fill from
-                            // index 0.
-                            RWschedVars1.WizImpColTitles[j] = "Column " + S;
+                            // The titles fill from index 0, as in the other loaders.
+                            RWschedVars1.WizImpColTitles[j - 1] = "Column " + S;
                             j += 1;
                         }
                     }
@@ -549,6 +543,10 @@ namespace RWSchedulerService1
                         errMsg = "Error in SaveToDatabaseTXTandCSV(). Error Message: \n" + ex.Message;
                         if (Properties.Settings.Default.DebLog == 1)
                             sMainFunc.UpdateDebugLog(RWschedVars1.WizImpJobId, errMsg);
+                    }
+                    finally
+                    {
+                        rdr.Dispose();
                     }
 
                 }
@@ -641,7 +639,7 @@ namespace RWSchedulerService1
                             {
 
                                 var connection = new OleDbConnection();
-                                excelConnString = sOleDbConnString("Microsoft.ACE.OLEDB.12.0", "Excel 12.0 Xml;HDR=Yes");
+                                excelConnString = sOleDbConnString("Microsoft.ACE.OLEDB.12.0", "Excel 12.0 Xml;HDR=No");
                                 connection.ConnectionString = excelConnString;
                                 connection.Open();
                                 var excelschema = new DataTable();
@@ -715,11 +713,9 @@ namespace RWSchedulerService1
                                     var oledAdp = new OleDbDataAdapter(oleComm);
                                     oledAdp.Fill(oledSet);
 
-                                    // RemoveAt(0) throws when the sheet returned no rows. The
-                                    // .xlsx connection uses HDR=Yes, so the provider has already
-                                    // taken the first row as headers, and this drops a data row as
-                                    // well.
-                                    if (RWschedVars1.WizImpFirstLineColNames)
+                                    // The .xlsx connection uses HDR=No, as the .xls one does, so
+                                    // the header row, if the file has one, is the first row here.
+                                    if (RWschedVars1.WizImpFirstLineColNames && oledSet.Tables[0].Rows.Count > 0)
                                         oledSet.Tables[0].Rows.RemoveAt(0);
 
                                     using (var sqlCon2 = sMainFunc.DBconnect())
@@ -732,15 +728,24 @@ namespace RWSchedulerService1
 
                                             try
                                             {
-                                                // Errors are swallowed here, so an .xlsx import that
-                                                // fails leaves TempUpload cleared with no log entry
-                                                // and no fallback path.
+                                                // An .xlsx import that fails leaves TempUpload
+                                                // cleared; it has no fallback path.
                                                 updatebulk2.WriteToServer(oledSet.Tables[0]);
 
                                             }
 
-                                            catch
+                                            catch (Exception ex)
                                             {
+                                                if (global::RWSchedulerService1.Properties.Settings.Default.DebLog == 1)
+                                                    sMainFunc.UpdateDebugLog(RWschedVars1.WizImpJobId, "sSaveAcc_ExcToDatabase_1() xlsx Bulkcopy Error: " + ex.Message);
+                                            }
+                                            finally
+                                            {
+                                                oledSet.Dispose();
+                                                dataRdr.Dispose();
+                                                oledAdp.Dispose();
+                                                connection.Close();
+                                                connection.Dispose();
                                             }
 
 
@@ -878,11 +883,15 @@ namespace RWSchedulerService1
 
                                 }
 
-                                // On success the case ends here. Otherwise TempUpload is cleared
-                                // again so that rows from the partly failed bulk copy are not kept
-                                // alongside the row-by-row copy.
+                                // On success the case ends here, with the connection closed.
+                                // Otherwise TempUpload is cleared again so that rows from the
+                                // partly failed bulk copy are not kept alongside the row-by-row copy.
                                 if (!bulkFailed)
+                                {
+                                    connection.Close();
+                                    connection.Dispose();
                                     break;
+                                }
 
                                 if (global::RWSchedulerService1.Properties.Settings.Default.DebLog == 1)
                                     sMainFunc.UpdateDebugLog(RWschedVars1.WizImpJobId, "Alternative Path Executed");
@@ -954,11 +963,13 @@ namespace RWSchedulerService1
                                 cs.UploadData(ds1);
                                 if (global::RWSchedulerService1.Properties.Settings.Default.DebLog == 1)
                                     sMainFunc.UpdateDebugLog(RWschedVars1.WizImpJobId, " sSaveAcc_ExcToDatabase_1() Alternative Path,ds1(Rows,Cols) =  (" + ds1.Tables[0].Rows.Count + ", " + ds1.Tables[0].Columns.Count + ")");
-                                // This closes the first connection; connection2 and cmd2 are not
-                                // closed in this path.
+                                // This closes the first connection, then the second.
                                 connection.Close();
                                 connection.Dispose();
                                 dataRdr2.Dispose();
+                                cmd2.Dispose();
+                                connection2.Close();
+                                connection2.Dispose();
                                 break;
 
 

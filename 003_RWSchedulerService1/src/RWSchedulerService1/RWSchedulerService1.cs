@@ -26,7 +26,7 @@ namespace RWSchedulerService1
                 System.Diagnostics.EventLog.CreateEventSource("RWSource", "RWLog");
             }
 
-            EventLog.WriteEntry("RWLog", "RWSchedulerService Main");
+            EventLog.WriteEntry("RWSource", "RWSchedulerService Main");
 
             // Blocks until the service stops, so nothing placed after this line runs while the
             // service is alive.
@@ -100,7 +100,7 @@ namespace RWSchedulerService1
             }
             catch (Exception ex)
             {
-                EventLog.WriteEntry("RWLog", ServiceName + "RWScheduler Error: See Error Files on  '" + global::RWSchedulerService1.Properties.Settings.Default.DebLog + "'" + ex.ToString());
+                EventLog.WriteEntry("RWSource", ServiceName + "RWScheduler Error: See Error Files on  '" + global::RWSchedulerService1.Properties.Settings.Default.DebLog + "'" + ex.ToString());
             }
         }
 
@@ -126,7 +126,7 @@ namespace RWSchedulerService1
             }
             catch (Exception ex)
             {
-                EventLog.WriteEntry("RWSource error", ex.Message + ex.InnerException + ex.StackTrace);
+                EventLog.WriteEntry("RWSource", ex.Message + ex.InnerException + ex.StackTrace);
 
             }
 

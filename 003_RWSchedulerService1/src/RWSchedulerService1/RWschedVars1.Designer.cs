@@ -60,6 +60,7 @@ namespace RWSchedulerService1
          WizImpPline.Clear();
          WizImpCharIndx.Clear();
          WizImpFirstLineColNames = false;
+         WizImptxtFont.Dispose();
          WizImptxtFont = new System.Drawing.Font("Courier New", 10, System.Drawing.GraphicsUnit.Point);
          WizImpdelChar = null;
          System.Array.Clear(WizImpColTitles, 0, WizImpColTitles.Length);
@@ -92,6 +93,7 @@ namespace RWSchedulerService1
          WizImpNoCols = 0;
          System.Array.Clear(WizImpChkCol, 0, WizImpChkCol.Length);
          WizImpWorksheetItems.Clear();
+         WizImpWorksheetName = null;
          WizImpPline.Clear();
          WizImpFirstLineColNames = false;
          WizImpdelChar = null;
@@ -118,6 +120,7 @@ namespace RWSchedulerService1
          WizImpCharIndx.Clear();
          System.Array.Clear(WizImpDatatype, 0, WizImpDatatype.Length);
          System.Array.Clear(WizImpColType, 0, WizImpColType.Length);
+         WizImpSqlDateFormatNo = 0;
       }
 
 	   }

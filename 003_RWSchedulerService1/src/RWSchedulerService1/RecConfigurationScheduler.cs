@@ -505,6 +505,8 @@ namespace RWSchedulerService1
             cmd.CommandTimeout = 1000;
 
             int iIsTest = 0;
+            if (IsTest)
+                iIsTest = 1;
 
             using (var cnn = sMainFunc.DBconnect())
             {

@@ -8,7 +8,7 @@ namespace RWSchedulerService1
     public class cDataSet1
     {
         /// <summary>
-        /// Loads this user's TempUpload rows into a new DataSet. Errors are logged, not thrown.
+        /// Loads this user's TempUpload rows into a new DataSet. Errors are logged and handed on.
         /// </summary>
         public DataSet FillData()
         {
@@ -51,9 +51,8 @@ namespace RWSchedulerService1
                     FillDataCmd.CommandType = CommandType.Text;
                     FillDataCmd.Parameters.AddWithValue("@LastUpdatedBy", WindowsIdentity.GetCurrent().Name.ToString().Trim());
                     DataAdapter.SelectCommand = FillDataCmd;
-                    // On any failure the exception is only logged when DebLog is 1. The caller
-                    // still gets a DataSet, which may be empty or partly filled, and can't tell it
-                    // apart from "no rows".
+                    // On any failure the exception is logged when DebLog is 1 and handed on, so
+                    // that an empty or partly filled DataSet is never taken for "no rows".
                     DataAdapter.Fill(DataUploadSet);
                 }
                 catch (Exception e)
@@ -63,6 +62,7 @@ namespace RWSchedulerService1
                     {
                         sMainFunc.UpdateDebugLog(RWschedVars1.WizImpJobId, RWerrorStr);
                     }
+                    throw;
                 }
                 finally
                 {
@@ -74,20 +74,24 @@ namespace RWSchedulerService1
 
         /// <summary>
         /// Sends each row of the first table to spiwInsertTempUpload, tagged with the current
-        /// Windows account. Errors end the upload and are only logged.
+        /// Windows account, in one transaction. An error takes back the rows already sent, is
+        /// logged and is handed on.
         /// </summary>
         public void UploadData(DataSet DataUploadSet)
         {
 
             using (SqlConnection DBconn = sMainFunc.DBconnect())
             {
+                SqlTransaction UploadTran = null;
                 try
                 {
                     DBconn.Open();
+                    UploadTran = DBconn.BeginTransaction();
 
                     SqlCommand UpdateDataCmd = new SqlCommand();
 
                     UpdateDataCmd.Connection = DBconn;
+                    UpdateDataCmd.Transaction = UploadTran;
                     UpdateDataCmd.CommandType = CommandType.StoredProcedure;
                     UpdateDataCmd.CommandText = "spiwInsertTempUpload";
 
@@ -135,11 +139,12 @@ namespace RWSchedulerService1
                         rowVal = 0;
                         UpdateDataCmd.Parameters["@LastUpdatedBy"].Value = WindowsIdentity.GetCurrent().Name;
 
-                        // Each row is its own stored procedure call, with no transaction. If row 3
-                        // of 10 fails, rows 1 and 2 are already sent and the rest are skipped.
+                        // Each row is its own stored procedure call. If row 3 of 10 fails, the
+                        // rollback below takes back rows 1 and 2.
                         UpdateDataCmd.ExecuteNonQuery();
 
                     }
+                    UploadTran.Commit();
                 }
                 catch (Exception e)
                 {
@@ -148,6 +153,9 @@ namespace RWSchedulerService1
                     {
                         sMainFunc.UpdateDebugLog(RWschedVars1.WizImpJobId, RWerrorStr);
                     }
+                    if (UploadTran != null)
+                        UploadTran.Rollback();
+                    throw;
                 }
                 finally
                 {

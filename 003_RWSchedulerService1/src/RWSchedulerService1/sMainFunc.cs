@@ -310,8 +310,7 @@ namespace RWSchedulerService1
                     myCommand.CommandTimeout = 1000;
                     myCommand.Parameters.Add("@BS_GL", SqlDbType.NVarChar);
                     // @BS_GL gets a value only when exactly one of BS or GL is set. If both or
-                    // neither are set it has no value, and the debug line below throws on the null
-                    // Value.
+                    // neither are set it has no value, and the procedure's default applies.
                     if (RWschedVars1.WizImpBsDataImport == false && RWschedVars1.WizImpGlDataImport == true)
                     {
                         myCommand.Parameters["@BS_GL"].Value = "GL";
@@ -334,7 +333,7 @@ namespace RWSchedulerService1
                     SqlDataAdapter da = new SqlDataAdapter(myCommand);
 
                     UpdateDebugLog(RWschedVars1.WizImpJobId, "Parameters: @ImpWizConfigId=" + RWschedVars1.WizImpJobId.ToString()
-                                                             + "; @BS_GL= " + myCommand.Parameters["@BS_GL"].Value.ToString()
+                                                             + "; @BS_GL= " + Convert.ToString(myCommand.Parameters["@BS_GL"].Value)
                                                              +  ";  @ShortDatePattern= " + myCommand.Parameters["@ShortDatePattern"].Value.ToString());
                     da.FillError += new FillErrorEventHandler(da_FillError);
                     // The error rows stay added, so that ReportImportErrors inserts them.
@@ -419,7 +418,7 @@ namespace RWSchedulerService1
                         }
 
                         //select all columns button status
-                        if (dr["WizImpSelAllCols"] != null)
+                        if (dr["WizImpSelAllCols"] != DBNull.Value)
                         {
                             RWschedVars1.WizImpSelAllCols = Convert.ToBoolean(dr["WizImpSelAllCols"]);
                         }
@@ -429,7 +428,7 @@ namespace RWSchedulerService1
                         }
 
                         //comma = true or false
-                        if (dr["WizImprComma"] != null)
+                        if (dr["WizImprComma"] != DBNull.Value)
                         {
                             RWschedVars1.WizImprComma = Convert.ToBoolean(dr["WizImprComma"]);
                         }
@@ -439,7 +438,7 @@ namespace RWSchedulerService1
                         }
 
                         //Vertical bar = true or false
-                        if (dr["WizImprVerBar"] != null)
+                        if (dr["WizImprVerBar"] != DBNull.Value)
                         {
                             RWschedVars1.WizImprVerBar = Convert.ToBoolean(dr["WizImprVerBar"]);
                         }
@@ -454,7 +453,7 @@ namespace RWSchedulerService1
                         RWschedVars1.WizImprOther = Convert.ToBoolean(dr["WizImprOther"]);   //Other = true or false
 
                         //set wizImpOtherChar value
-                        if (dr["WizImpOtherChar"] != null)
+                        if (dr["WizImpOtherChar"] != DBNull.Value)
                         {
                             RWschedVars1.WizImpOtherChar = dr["WizImpOtherChar"].ToString();
                         }
@@ -464,7 +463,7 @@ namespace RWSchedulerService1
                         }
 
                         //set wizImpEditCellCol value
-                        if (dr["WizImpEditCellCol"] != null)
+                        if (dr["WizImpEditCellCol"] != DBNull.Value)
                         {
                             RWschedVars1.WizImpEditCellCol = Convert.ToInt32(dr["WizImpEditCellCol"]);
                         }
@@ -500,7 +499,7 @@ namespace RWSchedulerService1
                         }
 
 
-                        if (dr["WizImpFirstLineColNames"] != null)
+                        if (dr["WizImpFirstLineColNames"] != DBNull.Value)
                         {
                             RWschedVars1.WizImpFirstLineColNames = Convert.ToBoolean(dr["WizImpFirstLineColNames"]);
                         }
@@ -583,8 +582,8 @@ namespace RWSchedulerService1
                     SqlDataAdapter da = new SqlDataAdapter(cmd);
                     da.Fill(ds);
                     dt = ds.Tables[0];
-                    // Reading Rows[0] throws when no mappings come back. The catch logs it, and
-                    // the loop below then runs zero times.
+                    // Reading Rows[0] throws when no mappings come back. The catch logs it and hands
+                    // it on, so that LoadConfig fails the configuration.
                     UpdateDebugLog(RWschedVars1.WizImpJobId, "LoadCheckedColumnsInfo()=>  dt.Rows[0] columns 0-3: " + dt.Rows[0][0].ToString() + ", " + dt.Rows[0][1].ToString() + ", " + dt.Rows[0][2].ToString());
                  
                 }
@@ -592,6 +591,7 @@ namespace RWSchedulerService1
                 {
                     string Message = "Error in LoadCheckedColumnsInfo():" + ex.ToString();
                     UpdateDebugLog(RWschedVars1.WizImpJobId, Message);
+                    throw;
                 }
                 finally
                 {
@@ -640,7 +640,7 @@ namespace RWSchedulerService1
                     RWschedVars1.WizImpToMapped[iCol] = row["ImpToMapped"].ToString();
                 }
                
-                if (row["DB_CR"] != null)
+                if (row["DB_CR"] != DBNull.Value)
                 {
                     RWschedVars1.WizImpDBCR[iCol] = row["DB_CR"].ToString();
                 }
@@ -777,7 +777,7 @@ namespace RWSchedulerService1
                 }
                 catch (Exception ex)
                 {
-                    EventLog.WriteEntry("RWLog", "Error in sMainFunc.GetAccountingPeriodId(): " + ex.ToString());
+                    EventLog.WriteEntry("RWSource", "Error in sMainFunc.GetAccountingPeriodId(): " + ex.ToString());
                 }
             }
             return id;
