@@ -35,16 +35,16 @@ public static class Conn1
                 if (File.Exists(Path.Combine(m_sOutputDir, "RWSCC.txt")))
                 {
                     m_connectionString = DecryptFile(Path.Combine(m_sOutputDir, "RWSCC.txt"));
-                    EventLog.WriteEntry("RWLog", "m_connectionString loaded from RWSCC.txt");
+                    EventLog.WriteEntry("RWSource", "m_connectionString loaded from RWSCC.txt");
                 }
                 else
                 {
-                    EventLog.WriteEntry("RWLog", "Connection file RWSCC.txt is missing.");
+                    EventLog.WriteEntry("RWSource", "Connection file RWSCC.txt is missing.");
                 }               
             }
             catch (Exception ex)
             {
-                EventLog.WriteEntry("RWLog", "Error in ReadConn(): " + ex.ToString());
+                EventLog.WriteEntry("RWSource", "Error in ReadConn(): " + ex.ToString());
             }
         }
         return m_connectionString;
