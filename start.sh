@@ -3,9 +3,9 @@
 # service control manager, with its database and the SQL Server stand-in.
 set -euo pipefail
 top=$(cd "$(dirname "$0")" && pwd)
-bin="$top/003_RWSchedulerService1/src/RWSchedulerService1/bin/Debug/net48"
+bin="$top/RWSchedulerService1/src/RWSchedulerService1/bin/Debug/net48"
 dotnet build "$top/RWScheduler.slnx" -v q -nologo
-"$top/003_RWSchedulerService1/db/setup.sh" "$bin"
+"$top/RWSchedulerService1/db/setup.sh" "$bin"
 
 # Application.ExecutablePath is the running mono-service.exe, and RWSCC.txt is looked for beside it.
 cp /usr/lib/mono/4.5/mono-service.exe "$bin/"

@@ -4,7 +4,7 @@ set -euo pipefail
 top=$(cd "$(dirname "$0")" && pwd)
 out="$top/tests/RWSchedulerService1.Tests/bin/Debug/net48"
 dotnet build "$top/RWScheduler.slnx" -v q -nologo
-RWS_FRESH=1 "$top/003_RWSchedulerService1/db/setup.sh" "$out"
+RWS_FRESH=1 "$top/RWSchedulerService1/db/setup.sh" "$out"
 trap 'kill "$(cat "$top/stubs/SqlServer/bin/Release/net10.0/standin.pid")" 2>/dev/null || true' EXIT
 mkdir -p "$out/eventlog"
 cd "$out"
