@@ -66,13 +66,9 @@ public static class Conn1
         {
             fileContents = reader.ReadToEnd();
         }
-        // Reuses the parameter to carry the file's encrypted text into the decrypt step.
-        sInputFilename = fileContents;
         fsInput.Close();
        
-        string sOutput = DecryptText(sInputFilename);
-     
-        return sOutput;
+        return DecryptText(fileContents);
     }
 
     /// <summary>
@@ -83,8 +79,7 @@ public static class Conn1
     private static string DecryptText(string EncrText)
     {
         Crypto en = new Crypto();
-        string output = en.Decrypt(EncrText);
-        return output;
+        return en.Decrypt(EncrText);
     }
 
     

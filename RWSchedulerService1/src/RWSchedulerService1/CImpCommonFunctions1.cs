@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.Data;
 using System.Data.OleDb;
 using System.Data.SqlClient;
@@ -34,7 +33,6 @@ namespace RWSchedulerService1
             {
                 sFullPath = RWschedVars1.WizImpFilePath1;
                 sFullPath = sFullPath.Replace("'", "");
-                fExt = null;
 
                 sFullPath = sFullPath.Trim();
                 // The extension is the file name's own, in lower case. A path without one matches
@@ -103,7 +101,7 @@ namespace RWSchedulerService1
 
                     sqlComm.Parameters.Add("@LastUpdatedBy", SqlDbType.NVarChar);
 
-                    sqlComm.Parameters["@LastUpdatedBy"].Value= WindowsIdentity.GetCurrent().Name.ToString().Trim();
+                    sqlComm.Parameters["@LastUpdatedBy"].Value= WindowsIdentity.GetCurrent().Name.Trim();
 
 
                     sqlComm.ExecuteNonQuery();
@@ -132,7 +130,7 @@ namespace RWSchedulerService1
         {
             CImpCommonFunctions1.ClearTblTempUpload();
 
-            var arrLine = default(string);
+            string arrLine = null;
             const int cArrs = 20;
             var colMaps = new string[cArrs];
             var fi = new FileInfo(RWschedVars1.WizImpFilePath1);
@@ -166,11 +164,10 @@ namespace RWSchedulerService1
             using (var sqlCon = sMainFunc.DBconnect())
             {
                 sqlCon.Open();
-                var da = new SqlDataAdapter();
                 var sqlComm = new SqlCommand();
                 sqlComm.Connection = sqlCon;
                 sqlComm.CommandText = " Select Id, Attribute01,Attribute02,Attribute03,Attribute04,Attribute05,Attribute06,Attribute07,Attribute08,Attribute09,Attribute10,Attribute11,Attribute12,Attribute13,Attribute14,Attribute15,Attribute16,Attribute17,Attribute18,Attribute19,Attribute20,LastUpdatedBy FROM TempUpload WHERE LastUpdatedBy=@LastUpdatedBy";
-                sqlComm.Parameters.AddWithValue("@LastUpdatedBy", WindowsIdentity.GetCurrent().Name.ToString().Trim());
+                sqlComm.Parameters.AddWithValue("@LastUpdatedBy", WindowsIdentity.GetCurrent().Name.Trim());
 
                 var adp = new SqlDataAdapter();
                 var ds = new DataSet();
@@ -196,10 +193,9 @@ namespace RWSchedulerService1
 
                                 if (arrLine.Length < 2000)
                                 {
-                                    char pad = ' ';
                                     // Padded to 2000 characters, so that column boundaries past
                                     // the end of a short line give blank fields.
-                                    arrLine = arrLine.PadRight(2000, pad);
+                                    arrLine = arrLine.PadRight(2000, ' ');
                                 }
 
 
@@ -228,9 +224,7 @@ namespace RWSchedulerService1
                                     while (j < RWschedVars1.WizImpCharIndx.Count)
                                     {
                                         {
-                                            string Arl1;
-                                            Arl1 = arrLine;
-                                            colMaps[j] = Arl1.Substring(ColEnd, RWschedVars1.WizImpCharIndx[j] - ColEnd);
+                                            colMaps[j] = arrLine.Substring(ColEnd, RWschedVars1.WizImpCharIndx[j] - ColEnd);
                                         }
                                         ColEnd = RWschedVars1.WizImpCharIndx[j];
                                         RWschedVars1.WizImpChkCol[j] = true;
@@ -283,7 +277,7 @@ namespace RWSchedulerService1
                                                 else if (j > RWschedVars1.WizImpCharIndx.Count && j < cArrs + 1)
                                                     nrow[j] = "null";
                                                 else if (j == cArrs + 1)
-                                                    nrow[j] = WindowsIdentity.GetCurrent().Name.ToString();
+                                                    nrow[j] = WindowsIdentity.GetCurrent().Name;
                                             }
                                             j++;
                                         }
@@ -330,10 +324,9 @@ namespace RWSchedulerService1
 
                         if (bulkFailed)
                         {
-                            var ds1 = new DataSet();
                             {
                                 var cs1 = new cDataSet1();
-                                ds1 = cs1.FillData();  // Create Structure for Structured TRansaction Data
+                                var ds1 = cs1.FillData();  // Create Structure for Structured TRansaction Data
                                 ds1.Tables[0].Clear();
 
                                 // This runs after the finally above has already disposed ds.
@@ -477,7 +470,7 @@ namespace RWSchedulerService1
                 {
                     string selQuery = "SELECT  Attribute01, Attribute02, Attribute03, Attribute04, Attribute05, Attribute06, Attribute07, Attribute08, Attribute09, Attribute10, Attribute11, Attribute12, Attribute13, Attribute14, Attribute15, Attribute16, Attribute17, Attribute18, Attribute19, Attribute20, Id,  DateLastUpdated, LastUpdatedBy FROM TempUpload WHERE LastUpdatedBy = @LastUpdatedBy";
                     var sqlDa = new SqlDataAdapter(selQuery, sqlCon);
-                    sqlDa.SelectCommand.Parameters.AddWithValue("@LastUpdatedBy", WindowsIdentity.GetCurrent().Name.ToString().Trim());
+                    sqlDa.SelectCommand.Parameters.AddWithValue("@LastUpdatedBy", WindowsIdentity.GetCurrent().Name.Trim());
                     var sqlComBuilder = new SqlCommandBuilder(sqlDa);
                     var dt = new DataTable();
                     sqlDa.FillSchema(dt, SchemaType.Source);
@@ -609,10 +602,9 @@ namespace RWSchedulerService1
             CImpCommonFunctions1.ClearTblTempUpload();
 
 
-            DataSet ds1 = new DataSet();
             {
                 var cs = new cDataSet1();
-                ds1 = cs.FillData();  // Create Structure for Structured Transaction Data
+                DataSet ds1 = cs.FillData();  // Create Structure for Structured Transaction Data
                 ds1.Tables[0].Clear();
 
                 try
@@ -642,8 +634,7 @@ namespace RWSchedulerService1
                                 excelConnString = sOleDbConnString("Microsoft.ACE.OLEDB.12.0", "Excel 12.0 Xml;HDR=No");
                                 connection.ConnectionString = excelConnString;
                                 connection.Open();
-                                var excelschema = new DataTable();
-                                excelschema = connection.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, new object[] { null, null, null, "TABLE" });
+                                var excelschema = connection.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, new object[] { null, null, null, "TABLE" });
 
                                 {
                                     excelSchemaTable = sQuoteOleDbName(RWschedVars1.WizImpWorksheetName);
@@ -669,11 +660,11 @@ namespace RWSchedulerService1
                                         {
                                             if (Cols < 10)
                                             {
-                                                selStrAs = selStrAs + sQuoteOleDbName(dataRdr.GetName(Cols - 1).ToString()) + "  AS 'Attribute0" + Cols + "',";
+                                                selStrAs = selStrAs + sQuoteOleDbName(dataRdr.GetName(Cols - 1)) + "  AS 'Attribute0" + Cols + "',";
                                             }
                                             else
                                             {
-                                                selStrAs = selStrAs + sQuoteOleDbName(dataRdr.GetName(Cols - 1).ToString()) + "  AS 'Attribute" + Cols + "',";
+                                                selStrAs = selStrAs + sQuoteOleDbName(dataRdr.GetName(Cols - 1)) + "  AS 'Attribute" + Cols + "',";
                                             }
                                         }
 
@@ -705,7 +696,7 @@ namespace RWSchedulerService1
                                     // quotes doubled, because the OLE DB query cannot take it as a
                                     // parameter in this form. The sheet name is bracket-quoted by
                                     // sQuoteOleDbName.
-                                    selStr = "SELECT '1'," + selStrAs + "'" + WindowsIdentity.GetCurrent().Name.ToString().Replace("'", "''") + "' FROM " + excelSchemaTable;///This is for upload data and not transaction data
+                                    selStr = "SELECT '1'," + selStrAs + "'" + WindowsIdentity.GetCurrent().Name.Replace("'", "''") + "' FROM " + excelSchemaTable;///This is for upload data and not transaction data
                                     OleDbCommand oleComm;
                                     oleComm = new OleDbCommand(selStr, connection);
                                     DataSet oledSet;
@@ -768,8 +759,7 @@ namespace RWSchedulerService1
                                 excelConnString = sOleDbConnString("Microsoft.Jet.OLEDB.4.0", "Excel 8.0;HDR=No;IMEX=1");
                                 connection.ConnectionString = excelConnString;
                                 connection.Open();
-                                var excelschema = new DataTable();
-                                excelschema = connection.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, new object[] { null, null, null, "TABLE" });
+                                var excelschema = connection.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, new object[] { null, null, null, "TABLE" });
 
                                 excelSchemaTable = sQuoteOleDbName(RWschedVars1.WizImpWorksheetName);
 
@@ -822,17 +812,15 @@ namespace RWSchedulerService1
                                     Cols += 1;
                                 }
 
-                                selStr = "SELECT '1'," + selStrAs + "'" + WindowsIdentity.GetCurrent().Name.ToString().Replace("'", "''") + "' FROM " + excelSchemaTable;  //This is for upload data and not transaction data
-                                string sqlString;
-                                sqlString = selStr;
+                                selStr = "SELECT '1'," + selStrAs + "'" + WindowsIdentity.GetCurrent().Name.Replace("'", "''") + "' FROM " + excelSchemaTable;  //This is for upload data and not transaction data
                                 if (global::RWSchedulerService1.Properties.Settings.Default.DebLog == 1)
-                                    sMainFunc.UpdateDebugLog(RWschedVars1.WizImpJobId, "sWorksheet: " + excelSchemaTable.ToString());
+                                    sMainFunc.UpdateDebugLog(RWschedVars1.WizImpJobId, "sWorksheet: " + excelSchemaTable);
 
                                 if (global::RWSchedulerService1.Properties.Settings.Default.DebLog == 1)
-                                    sMainFunc.UpdateDebugLog(RWschedVars1.WizImpJobId, "query String (qString)= " + sqlString);
+                                    sMainFunc.UpdateDebugLog(RWschedVars1.WizImpJobId, "query String (qString)= " + selStr);
 
                                 OleDbCommand oleComm;
-                                oleComm = new OleDbCommand(sqlString, connection);
+                                oleComm = new OleDbCommand(selStr, connection);
                                 DataSet oledSet;
                                 oledSet = new DataSet();
                                 var oledAdp = new OleDbDataAdapter(oleComm);
@@ -900,8 +888,7 @@ namespace RWSchedulerService1
                                 excelConnString = sOleDbConnString("Microsoft.Jet.OLEDB.4.0", "Excel 8.0;HDR=No;IMEX=1");
                                 connection2.ConnectionString = excelConnString;
                                 connection2.Open();
-                                var excelschema2 = new DataTable();
-                                excelschema2 = connection2.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, new object[] { null, null, null, "TABLE" });
+                                var excelschema2 = connection2.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, new object[] { null, null, null, "TABLE" });
 
                                 excelSchemaTable = sQuoteOleDbName(RWschedVars1.WizImpWorksheetName);
                                 string selconnString;
@@ -991,9 +978,7 @@ namespace RWSchedulerService1
                                 excelConnString = sOleDbConnString("Microsoft.Jet.OLEDB.4.0", null);
                                 connection.ConnectionString = excelConnString;
                                 connection.Open();
-                                var excelschema = new DataTable();
-                                excelschema = connection.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, new object[] { null, null, null, "TABLE" });
-                                var excelTables = new Collection<string>();
+                                var excelschema = connection.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, new object[] { null, null, null, "TABLE" });
                                 excelSchemaTable = sQuoteOleDbName(RWschedVars1.WizImpWorksheetName);
                                 connString = "SELECT * FROM " + excelSchemaTable;
                                 cmd = new OleDbCommand(connString, connection);
@@ -1007,7 +992,7 @@ namespace RWSchedulerService1
                                     {
                                         // Every alias gets a "0" prefix, so for Access column 10
                                         // or later the alias becomes Attribute010.
-                                        selStrAs = selStrAs + sQuoteOleDbName(dataRdr.GetName(Cols - 1).ToString().Trim()) + "  AS 'Attribute0" + Cols + "',";
+                                        selStrAs = selStrAs + sQuoteOleDbName(dataRdr.GetName(Cols - 1).Trim()) + "  AS 'Attribute0" + Cols + "',";
                                     }
                                     Cols += 1;
 
@@ -1026,7 +1011,7 @@ namespace RWSchedulerService1
                                     Cols += 1;
                                 }
 
-                                selStr = "SELECT '1'," + selStrAs + "'" + WindowsIdentity.GetCurrent().Name.ToString().Replace("'", "''") + "' FROM " + excelSchemaTable;//This is for upload data and not transaction data
+                                selStr = "SELECT '1'," + selStrAs + "'" + WindowsIdentity.GetCurrent().Name.Replace("'", "''") + "' FROM " + excelSchemaTable;//This is for upload data and not transaction data
                                 OleDbCommand oleComm;
                                 oleComm = new OleDbCommand(selStr, connection);
                                 DataSet oledSet;
@@ -1084,9 +1069,7 @@ namespace RWSchedulerService1
                                 excelConnString = sOleDbConnString("Microsoft.Jet.OLEDB.4.0", null);
                                 connection1.ConnectionString = excelConnString;
                                 connection1.Open();
-                                var excelschema1 = new DataTable();
-                                excelschema1 = connection1.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, new object[] { null, null, null, "TABLE" });
-                                var excelTables1 = new Collection<string>();
+                                var excelschema1 = connection1.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, new object[] { null, null, null, "TABLE" });
                                 excelSchemaTable = sQuoteOleDbName(RWschedVars1.WizImpWorksheetName);
                                 string selconnString;
                                 selconnString = "SELECT *  FROM " + excelSchemaTable;
@@ -1118,7 +1101,6 @@ namespace RWSchedulerService1
                                     CImpCommonFunctions1.sUpdatetblColTitles(odbcLine);
                                 }
 
-                                int Rnum = 1;
                                 while (dataRdr2.Read())
                                 {
 
@@ -1139,8 +1121,6 @@ namespace RWSchedulerService1
                                     }
 
                                     ds1.Tables[0].Rows.Add(nrow);
-
-                                    Rnum += 1;
                                 }
 
                                 ds1.Tables[0].AcceptChanges();
@@ -1212,7 +1192,6 @@ namespace RWSchedulerService1
 
                 oCmd.CommandText = " Select Id, Attribute01,Attribute02,Attribute03,Attribute04,Attribute05.Attribute06," + "Attribute07,Attribute08,Attribute09,Attribute10,Attribute11,Attribute12,Attribute13,Attribute14,Attribute15,Attribute16,Attribute17,Attribute17,Attribute18,Attribute19,Attribute20,LastUpdatedBy FROM TempUpload";
 
-                var adp = new SqlDataAdapter();
             }
             return dSdata;
 

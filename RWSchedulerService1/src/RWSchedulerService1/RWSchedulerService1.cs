@@ -1,6 +1,5 @@
 namespace RWSchedulerService1
 {
-    // using declarations appear here
     using System;
     using System.Diagnostics;
     using System.ServiceProcess;

@@ -541,7 +541,6 @@ namespace RWSchedulerService1
         /// <param name="ReconSetId">The ReconSetId the script will be run against.</param>
         public void RunScript(string script, int ReconSetId, int AccountingPeriodId, DateTime startDate, DateTime endDate, int rank, int subRank, out Int64 bankTranInsertedCount, out Int64 glTranInsertedCount)
         {
-            var returnValue = string.Empty;
             var _cmd = new SqlCommand();
             _cmd.CommandType = CommandType.Text;
             _cmd.CommandTimeout = 1000;
@@ -572,8 +571,7 @@ namespace RWSchedulerService1
                 _cmd.Parameters["@AccountingPeriodId"].Value = AccountingPeriodId;
                 _cmd.Parameters["@StartMatchDate"].Value = startDate;
                 _cmd.Parameters["@EndMatchDate"].Value = endDate;
-                // @ConfigId is declared BigInt here, so the int field is widened explicitly.
-                _cmd.Parameters["@ConfigId"].Value = (Int64)m_ConfigId;
+                _cmd.Parameters["@ConfigId"].Value = m_ConfigId;
                 _cmd.Parameters["@Rank"].Value = rank;
                 _cmd.Parameters["@SubRank"].Value = subRank;
 

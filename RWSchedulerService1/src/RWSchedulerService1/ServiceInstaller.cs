@@ -1,6 +1,5 @@
 namespace RWSchedulerService1
 {
-    // using declarations appear here
     using System.Configuration;
     using System.Configuration.Install;
     using System.ComponentModel;

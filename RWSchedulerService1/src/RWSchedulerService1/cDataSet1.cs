@@ -49,7 +49,7 @@ namespace RWSchedulerService1
                     DBconn.Open();
                     SqlCommand FillDataCmd = new SqlCommand(DataQuerySQL, DBconn);
                     FillDataCmd.CommandType = CommandType.Text;
-                    FillDataCmd.Parameters.AddWithValue("@LastUpdatedBy", WindowsIdentity.GetCurrent().Name.ToString().Trim());
+                    FillDataCmd.Parameters.AddWithValue("@LastUpdatedBy", WindowsIdentity.GetCurrent().Name.Trim());
                     DataAdapter.SelectCommand = FillDataCmd;
                     // On any failure the exception is logged when DebLog is 1 and handed on, so
                     // that an empty or partly filled DataSet is never taken for "no rows".

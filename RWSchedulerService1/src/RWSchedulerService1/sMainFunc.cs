@@ -40,9 +40,7 @@ namespace RWSchedulerService1
             //populates the ScheduledTasks table with Tasks scheduled to be Imported on the time of day.
             ScheduleTasks();
 
-            DataSet ds = new DataSet();
-            SqlDataAdapter da = new SqlDataAdapter();
-            ds = SelectTaskToRun();
+            DataSet ds = SelectTaskToRun();
             // An empty result means no task is due, and nothing is updated or logged.
             if (ds.Tables[0].Rows.Count > 0)
             {
@@ -239,7 +237,6 @@ namespace RWSchedulerService1
         private static void ReportImportErrors(System.Data.DataTable dErr)
         {
             DataSet ds = new DataSet();
-            SqlDataAdapter sda = new SqlDataAdapter();
             ds.Tables.Add(dErr.Copy());
 
             using (SqlConnection myConnection = DBconnect())
@@ -259,8 +256,7 @@ namespace RWSchedulerService1
                     // changed. Only the copied error rows are written after that.
                     NewDs.Clear();
                     rda.Update(NewDs);
-                    NewDs = ds;
-                    rda.Update(NewDs);
+                    rda.Update(ds);
 
                 }
                 catch (Exception Ex)
@@ -327,7 +323,7 @@ namespace RWSchedulerService1
                     myCommand.Parameters["@ShortDatePattern"].Value = shortDatePattern;
 
                     myCommand.Parameters.Add("@WindowsUser", SqlDbType.NVarChar);
-                    myCommand.Parameters["@WindowsUser"].Value = WindowsIdentity.GetCurrent().Name.ToString();
+                    myCommand.Parameters["@WindowsUser"].Value = WindowsIdentity.GetCurrent().Name;
                     myCommand.Parameters.Add("@InsertedRowCounter", SqlDbType.Int).Direction = ParameterDirection.Output;
 
                     SqlDataAdapter da = new SqlDataAdapter(myCommand);
@@ -484,7 +480,6 @@ namespace RWSchedulerService1
                         catch (Exception ex)
                         {
                             result = -10;
-                            Exception MyNewExc = new Exception();
                             throw new ArgumentException("Invalid Mapping Value \n" + ex.Message);
                         }
 
@@ -602,7 +597,6 @@ namespace RWSchedulerService1
 
             int iCol, iChar;
 
-            int iLoop = 0;
             foreach (DataRow row in dt.Rows)
             {
                 // ColOrdinalNo indexes the global column arrays, so it must be inside their
@@ -644,7 +638,6 @@ namespace RWSchedulerService1
                 {
                     RWschedVars1.WizImpDBCR[iCol] = row["DB_CR"].ToString();
                 }
-                iLoop++;
             }
 
            
@@ -662,12 +655,6 @@ namespace RWSchedulerService1
 
             try
             {
-                //check config
-                //config id
-                //clear matched tables
-                //save data
-                //automatch with date params
-
                string username = WindowsIdentity.GetCurrent().Name;
 
                // Match tables are refreshed from the wizard tables before automatch runs on them.
