@@ -295,14 +295,14 @@ namespace RWSchedulerService1
                         while (!(arrLine == null));
                         ds.AcceptChanges();
                         bool bulkFailed = false;
-                        using (var updatecon = new SqlBulkCopy(sqlCon))
+                        using (var updatebulk = new SqlBulkCopy(sqlCon))
                         {
                             {
-                                updatecon.DestinationTableName = "dbo.TempUpload";
+                                updatebulk.DestinationTableName = "dbo.TempUpload";
                                 try
                                 {
                                     {
-                                        updatecon.WriteToServer(ds.Tables[0]);
+                                        updatebulk.WriteToServer(ds.Tables[0]);
                                     }
                                 }
                                 catch (Exception ex)
